@@ -52,7 +52,7 @@ public class Backup
             return Root;
         }
         var folder = GetEntryFromPath(path.Parent);
-        if (folder.Type != FilesystemEntryType.Folder)
+        if (folder.Type != FilesystemEntryType.Dir)
         {
             throw new DirectoryNotFoundException(path.Parent.Path);
         }
@@ -63,7 +63,7 @@ public class Backup
                 switch (ent.Type)
                 {
                     case FilesystemEntryType.File:
-                    case FilesystemEntryType.Folder:
+                    case FilesystemEntryType.Dir:
                         {
                             return ent;
                         }

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Net;
 using Seltezo.VirtualFilesystem;
 using Seltezo.VirtualFilesystem.Filesystems;
+using Seltezo.VirtualFilesystem.Wrappers;
 
 internal class Program
 {
@@ -221,7 +222,7 @@ internal class Program
                 {
                     using (var theClient = new BraleRia.DedupClient(endpoint))
                     {
-                        await theClient.LogoutAsync(endpoint);
+                        await theClient.LogoutAsync(accessKey);
                         if (!env_set)
                         {
                             File.Delete(GetLoginJsonPath());

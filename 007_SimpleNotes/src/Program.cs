@@ -315,6 +315,20 @@ public static class Program
                                 });
                                 return;
                             }
+                            else
+                            {
+                                var keys = new List<long>();
+                                foreach (var note in db.GetCollection2(ctx).FindAll())
+                                {
+                                    keys.Add(note.Id);
+                                }
+                                await ctx.SendJsonAsync(new
+                                {
+                                    success = true,
+                                    keys = keys
+                                });
+                                return;
+                            }
                         }
                     }
                     catch (Exception e)
