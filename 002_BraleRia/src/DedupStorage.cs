@@ -28,17 +28,16 @@ namespace BraleRia
         }
 
         /// <summary>
-        /// Only a hash names a block, so no other name can reach a file outside the store.
+        /// Only a hash names a block, so no other name reaches a file outside the store.
         /// </summary>
-        static UnixPath BlockPath(string hash)
+        static bool IsHash(string hash)
         {
-            if (hash == null || hash.Length != 128 || !hash.All(Uri.IsHexDigit)) throw new FileNotFoundException(hash);
-            return new UnixPath(hash);
+            return hash != null && hash.Length == 128 && hash.All(Uri.IsHexDigit);
         }
 
         public bool HasBlock(string hash)
         {
-            return fs.FileExists(BlockPath(hash));
+            return IsHash(hash) && fs.FileExists(hash);
         }
 
         /// <summary>
@@ -49,14 +48,15 @@ namespace BraleRia
             string hash = Sha512Hash(block);
             if (!HasBlock(hash))
             {
-                fs.WriteAllBytes(BlockPath(hash), block);
+                fs.WriteAllBytes(hash, block);
             }
             return hash;
         }
 
         public Stream OpenBlock(string hash)
         {
-            return fs.OpenRead(BlockPath(hash));
+            if (!IsHash(hash)) throw new FileNotFoundException(hash);
+            return fs.OpenRead(hash);
         }
     }
 }

@@ -1,0 +1,59 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Seltezo.VirtualFilesystem;
+using Seltezo.VirtualFilesystem.Extensions;
+using Seltezo.VirtualFilesystem.Filesystems;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>
+/// Seltezo.VirtualFilesystem on the local disk (L1).
+/// </summary>
+public class VirtualFilesystemTests
+{
+    class Recorder : IProgress<TransferProgress>
+    {
+        public List<TransferProgress> Reports { get; } = new List<TransferProgress>();
+        public void Report(TransferProgress value) => Reports.Add(value);
+    }
+
+    [Fact]
+    public void L1_PointersTextBytesAndCopyAndMoveBetweenFilesystems()
+    {
+        var local = new LocalFileSystem();
+        var temp = UnixPath.FromLocal(Programs.NewFolder());
+        local.CreateDirectory(temp / "left");
+        local.CreateDirectory(temp / "right");
+        var left = local.GetSubdirFilesystem(temp / "left");
+        var right = local.GetSubdirFilesystem(temp / "right");
+
+        var docs = left.OpenDirectory("/docs");
+        docs.Create();
+        left.OpenDirectory("/docs/inner").Create();
+        var note = new FilePointer(left, "/docs/note.txt");
+        note.WriteAllText("note text");
+        left.WriteAllBytes("/docs/inner/data.bin", new byte[10000]);
+        note.Name = "renamed.txt";
+        Assert.Equal("note text", left.ReadAllText("/docs/renamed.txt"));
+        Assert.Equal(new[] { "inner", "renamed.txt" }, docs.Entries.Select(e => e.Name).Order());
+        Assert.True(docs["inner/data.bin"].IsFilePointer);
+
+        var copied = new Recorder();
+        Assert.True(left.CopyDirectory(right, "/docs", "/copied", copied));
+        var last = copied.Reports.Last(r => r.SourcePath.Path == "/docs/inner/data.bin");
+        Assert.Equal(("/copied/inner/data.bin", 100, 10000L, 10000L), (last.DestinationPath.Path, last.Progress, last.CopiedBytes, last.Length));
+        Assert.True(docs.Exists);
+
+        var moved = new Recorder();
+        Assert.True(left.MoveDirectory(right, "/docs", "/moved", moved));
+        Assert.False(docs.Exists);
+        Assert.Equal(new byte[10000], right.ReadAllBytes("/moved/inner/data.bin"));
+        Assert.Equal("note text", right.ReadAllText("/copied/renamed.txt", Encoding.UTF8));
+        Assert.Contains(moved.Reports, r => r.SourcePath.Path == "/docs/renamed.txt" && r.Progress == 100);
+        local.DeleteDirectory(temp, true);
+    }
+}
