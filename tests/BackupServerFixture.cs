@@ -11,8 +11,8 @@ namespace Tests;
 
 /// <summary>
 /// One backup server for the collection, started in an empty folder; its first login (through
-/// tbkp) creates the account. Source is a tree to back up: nested folders, a file larger than one
-/// 4 MiB block, an empty file, a link and a link whose target is missing.
+/// tbkp) creates the account. Source is a tree to back up: folders nested 17 deep, a file larger
+/// than one 4 MiB block, an empty file, a link and a link whose target is missing.
 /// </summary>
 public sealed class BackupServerFixture : IDisposable
 {
@@ -34,6 +34,9 @@ public sealed class BackupServerFixture : IDisposable
         new Random(1).NextBytes(big);
         File.WriteAllBytes(Path.Combine(Source, "a", "big.bin"), big);
         File.WriteAllText(Path.Combine(Source, "a", "b", "c", "hello.txt"), "hello");
+        var deep = Path.Combine(Source, "a", "b", string.Join('/', Enumerable.Range(1, 15)));
+        Directory.CreateDirectory(deep);
+        File.WriteAllText(Path.Combine(deep, "deep.txt"), "deep");
         File.WriteAllBytes(Path.Combine(Source, "empty.txt"), []);
         File.CreateSymbolicLink(Path.Combine(Source, "link"), "/etc/hostname");
         File.CreateSymbolicLink(Path.Combine(Source, "dangling"), "/no/such/target");

@@ -32,7 +32,7 @@ namespace Seltezo.WebServer
         string FindFile(string path)
         {
             var local = Path.GetFullPath(Path.Combine(_folder, path.TrimStart('/')));
-            if (!local.StartsWith(_folder)) return null;
+            if (local != _folder && !local.StartsWith(_folder + Path.DirectorySeparatorChar)) return null;
             if (Directory.Exists(local)) local = Path.Combine(local, "index.html");
             return File.Exists(local) ? local : null;
         }
