@@ -248,7 +248,6 @@ namespace BraleRia
                     ctx.StatusCode = 206;
                     ctx.ResponseHeaders["Content-Range"] = $"bytes {from}-{to}/{entry.Length}";
                 }
-                else from = 0;
             }
             ctx.ContentLength = to + 1 - from;
             if (ctx.Method == "HEAD") return;
