@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Seltezo.VirtualFilesystem;
 using Seltezo.VirtualFilesystem.Extensions;
 using Seltezo.VirtualFilesystem.Filesystems;
@@ -11,7 +12,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// Seltezo.VirtualFilesystem on the local disk (L1).
+/// Seltezo.VirtualFilesystem on the local disk (L1) and watching a folder there (L2).
 /// </summary>
 public class VirtualFilesystemTests
 {
@@ -54,6 +55,36 @@ public class VirtualFilesystemTests
         Assert.Equal(new byte[10000], right.ReadAllBytes("/moved/inner/data.bin"));
         Assert.Equal("note text", right.ReadAllText("/copied/renamed.txt", Encoding.UTF8));
         Assert.Contains(moved.Reports, r => r.SourcePath.Path == "/docs/renamed.txt" && r.Progress == 100);
+        local.DeleteDirectory(temp, true);
+    }
+
+    [Fact]
+    public void L2_WatchingALocalFolderRaisesEventsWithVirtualPaths()
+    {
+        var local = new LocalFileSystem();
+        var temp = UnixPath.FromLocal(Programs.NewFolder());
+        Assert.False(local.CanWatch(temp / "missing"));
+        Assert.True(local.CanWatch(temp));
+        var events = new List<VirtualWatcherChangedArgs>();
+        using var deleted = new ManualResetEventSlim();
+        using (var watcher = local.WatchDirectory(temp))
+        {
+            watcher.Created += (s, e) => { lock (events) events.Add(e); };
+            watcher.Renamed += (s, e) => { lock (events) events.Add(e); };
+            watcher.Deleted += (s, e) => { lock (events) events.Add(e); deleted.Set(); };
+            watcher.EnableRaisingEvents = true;
+            local.WriteAllBytes(temp / "new.bin", new byte[10]);
+            local.MoveFile(temp / "new.bin", temp / "moved.bin");
+            local.DeleteFile(temp / "moved.bin");
+            Assert.True(deleted.Wait(10_000));
+        }
+        var created = (temp / "new.bin").Path;
+        var moved = (temp / "moved.bin").Path;
+        Assert.Equal(new[] { (WatcherChangeTypes.Created, created), (WatcherChangeTypes.Renamed, moved), (WatcherChangeTypes.Deleted, moved) },
+            events.Select(e => (e.ChangeType, e.FullPath.Path)));
+        var renamed = Assert.IsType<VirtualWatcherRenamedEventArgs>(events[1]);
+        Assert.Equal((created, "new.bin", "moved.bin"), (renamed.OldFullPath.Path, renamed.OldName, renamed.Name));
+        Assert.Same(local, renamed.Filesystem);
         local.DeleteDirectory(temp, true);
     }
 }

@@ -59,5 +59,12 @@ namespace Seltezo.VirtualFilesystem.Filesystems
         /// Makes dest a link that points to src.
         /// </summary>
         public override void CreateSymlink(UnixPath src, UnixPath dest) => File.CreateSymbolicLink(dest.ToLocal(), src.ToLocal());
+
+        public override bool CanWatch(UnixPath path) => DirectoryExists(path);
+
+        /// <summary>
+        /// Like a FileSystemWatcher, the watcher raises events once EnableRaisingEvents is set.
+        /// </summary>
+        public override IVirtualWatcher WatchDirectory(UnixPath dir) => new LocalFileSystemWatcher(this, dir.ToLocal());
     }
 }

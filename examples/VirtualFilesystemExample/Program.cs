@@ -2,13 +2,15 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Seltezo.VirtualFilesystem;
 using Seltezo.VirtualFilesystem.Extensions;
 using Seltezo.VirtualFilesystem.Filesystems;
 
 /// <summary>
 /// A short tour of Seltezo.VirtualFilesystem on this machine's disk, in a temporary folder: two
-/// filesystems, pointers, text and bytes, then a folder copied and moved from one to the other.
+/// filesystems, pointers, text and bytes, then a folder copied and moved from one to the other,
+/// and last the temporary folder watched while a file there comes and goes.
 /// </summary>
 class Program
 {
@@ -43,6 +45,21 @@ class Program
         Console.WriteLine("Moving /docs to /moved on the other filesystem:");
         left.MoveDirectory(right, "/docs", "/moved", new PrintProgress());
         Console.WriteLine($"/copied holds {List(right.OpenDirectory("/copied"))}; /moved holds {List(right.OpenDirectory("/moved"))}; /docs is {(docs.Exists ? "still there" : "gone")}");
+
+        Console.WriteLine($"Watching {temp} while a file there is created, changed, renamed and deleted:");
+        using (var watcher = local.WatchDirectory(temp))
+        {
+            EventHandler<VirtualWatcherChangedArgs> print = (s, e) => Console.WriteLine($"  {e.ChangeType} {e.FullPath}");
+            watcher.Created += print;
+            watcher.Changed += print;
+            watcher.Deleted += print;
+            watcher.Renamed += (s, e) => Console.WriteLine($"  {e.ChangeType} {e.OldFullPath} -> {e.FullPath}");
+            watcher.EnableRaisingEvents = true;
+            local.WriteAllText(temp / "watched.txt", "watched");
+            local.MoveFile(temp / "watched.txt", temp / "renamed.txt");
+            local.DeleteFile(temp / "renamed.txt");
+            Thread.Sleep(500);
+        }
 
         local.DeleteDirectory(temp, true);
     }
