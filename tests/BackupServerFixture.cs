@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -12,7 +14,8 @@ namespace Tests;
 /// <summary>
 /// One backup server for the collection, started in an empty folder; its first login (through
 /// tbkp) creates the account. Source is a tree to back up: folders nested 17 deep, a file larger
-/// than one 4 MiB block, an empty file, a link and a link whose target is missing.
+/// than one 4 MiB block, an empty file, a link, a link whose target is missing and a link in
+/// /a/b that points to itself.
 /// </summary>
 public sealed class BackupServerFixture : IDisposable
 {
@@ -40,6 +43,7 @@ public sealed class BackupServerFixture : IDisposable
         File.WriteAllBytes(Path.Combine(Source, "empty.txt"), []);
         File.CreateSymbolicLink(Path.Combine(Source, "link"), "/etc/hostname");
         File.CreateSymbolicLink(Path.Combine(Source, "dangling"), "/no/such/target");
+        File.CreateSymbolicLink(Path.Combine(Source, "a", "b", "self"), "/a/b/self");
         Home = NewHome();
         Assert.Contains("Logged in successfully", Tbkp(Home, "login", "-e", Endpoint, "-u", User, "-p", Password, "-d", "testdevice"));
     }
@@ -81,3 +85,12 @@ public sealed class BackupServerFixture : IDisposable
 
 [CollectionDefinition("BackupServer")]
 public class BackupServerCollection : ICollectionFixture<BackupServerFixture> { }
+
+/// <summary>
+/// Answers each request that answer gives a response for, and sends the others on to the server.
+/// </summary>
+public class Intercept(Func<HttpRequestMessage, HttpResponseMessage> answer) : DelegatingHandler(new HttpClientHandler())
+{
+    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+        => answer(request) is { } response ? Task.FromResult(response) : base.SendAsync(request, token);
+}

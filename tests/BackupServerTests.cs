@@ -1,11 +1,13 @@
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Threading.Tasks;
 using BraleRia;
+using LiteDB;
 using Seltezo.VirtualFilesystem;
 using Seltezo.VirtualFilesystem.Filesystems;
 using Xunit;
@@ -51,6 +53,25 @@ public class BackupServerTests(BackupServerFixture server)
         Assert.Equal(HttpStatusCode.OK, (await SendAsync(HttpMethod.Get, "/api/v1/Backup", key)).StatusCode);
         await client.LogoutAsync(key);
         Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(HttpMethod.Get, "/api/v1/Backup", key)).StatusCode);
+
+        // The password is kept as a slow hash; one kept as a single SHA-512 pass, as before, still
+        // logs in and is replaced then.
+        Account Stored(LiteDatabase db) => db.GetCollection<Account>("accounts").FindAll().Single();
+        var singlePass = "";
+        using (var db = new LiteDatabase(Path.Combine(server.WorkDir, "data", "backups.db")))
+        {
+            var account = Stored(db);
+            singlePass = System.Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(BackupServerFixture.Password + account.PasswordSalt)));
+            Assert.NotEqual(singlePass, account.PasswordHash);
+            account.PasswordHash = singlePass;
+            db.GetCollection<Account>("accounts").Update(account);
+        }
+        await LoginAsync();
+        using (var db = new LiteDatabase(Path.Combine(server.WorkDir, "data", "backups.db")))
+        {
+            Assert.NotEqual(singlePass, Stored(db).PasswordHash);
+            Assert.True(Stored(db).PasswordCorrect(BackupServerFixture.Password));
+        }
     }
 
     [Fact]
@@ -94,6 +115,17 @@ public class BackupServerTests(BackupServerFixture server)
         Assert.Equal(9_000_000, noHashes.GetEntryFromPath("/a/big.bin").Length);
         Assert.Equal(HttpStatusCode.NotFound, (await SendAsync(HttpMethod.Get, "/api/v1/Backup?id=999999&noHashes=True", key)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(HttpMethod.Get, "/api/v1/Backup", "unknown")).StatusCode);
+
+        // A file whose block the server refuses is left out, not listed with a hash it lacks.
+        var folder = Programs.NewFolder();
+        File.WriteAllBytes(Path.Combine(folder, "refused.bin"), RandomNumberGenerator.GetBytes(1000));
+        var refuse = new Intercept(r => r.Method == HttpMethod.Put && r.RequestUri.AbsolutePath == "/api/v1/Block" ? new HttpResponseMessage(HttpStatusCode.InternalServerError) : null);
+        using (var refusing = new DedupClient(new HttpClient(refuse), BackupServerFixture.Endpoint, true, false))
+        {
+            Assert.True(await refusing.BackupAsync(key, new LocalFileSystem().GetSubdirFilesystem(UnixPath.FromLocal(folder)), "refused"));
+        }
+        var refused = (await client.ListBackupsAsync(key).ToListAsync()).Max(b => b.Id);
+        Assert.Empty((await client.GetBackup(key, refused, false)).Root.Entries);
     }
 
     [Fact]
@@ -142,6 +174,11 @@ public class BackupServerTests(BackupServerFixture server)
         var source = File.ReadAllBytes(Path.Combine(server.Source, "a", "big.bin"));
         Assert.Equal(source.Skip(4_194_000).Take(1001), await ranged.Content.ReadAsByteArrayAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await Data(HttpMethod.Get, $"{id}/nothing")).StatusCode);
+        // A link that points to itself leads nowhere: it is left out of its folder's index.
+        var looping = await Data(HttpMethod.Get, $"{id}/a/b/");
+        Assert.Equal(HttpStatusCode.OK, looping.StatusCode);
+        Assert.DoesNotContain("self", await looping.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await Data(HttpMethod.Get, $"{id}/a/b/self")).StatusCode);
     }
 
     [Fact]

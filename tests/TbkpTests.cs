@@ -7,6 +7,9 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
+using BraleRia;
+using Seltezo.VirtualFilesystem;
+using Seltezo.VirtualFilesystem.Filesystems;
 using Xunit;
 
 namespace Tests;
@@ -115,7 +118,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public void T7_RestoreGivesTheTreeOneFileAndResumesAPartialFile()
+    public async Task T7_RestoreGivesTheTreeOneFileAndResumesAPartialFile()
     {
         var id = server.Backup("backup", server.Source, "-t", "t7", "-s", "true").ToString();
         var whole = Path.Combine(Programs.NewFolder(), "whole");
@@ -132,6 +135,14 @@ public class TbkpTests(BackupServerFixture server)
         server.Tbkp(server.Home, "restore", partial, "-b", id, "--path", "/a/big.bin", "-s", "true");
         var source = File.ReadAllBytes(Path.Combine(server.Source, "a", "big.bin"));
         Assert.Equal(new byte[5_000_000].Concat(source.Skip(5_000_000)), File.ReadAllBytes(partial));
+
+        // Where the range is dropped on the way, the whole file comes back and replaces the part.
+        File.WriteAllBytes(partial, new byte[5_000_000]);
+        using (var client = new DedupClient(new HttpClient(new Intercept(r => { r.Headers.Range = null; return null; })), BackupServerFixture.Endpoint, true, false))
+        {
+            await client.RestoreAsync(BackupServerFixture.Key(server.Home), long.Parse(id), "/a/big.bin", new LocalFileSystem(), UnixPath.FromLocal(partial));
+        }
+        Assert.Equal(source, File.ReadAllBytes(partial));
     }
 
     [Fact]

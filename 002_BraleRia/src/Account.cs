@@ -26,8 +26,20 @@ public class Account
         }
         PasswordSalt = Convert.ToBase64String(bytes);
     }
-    public string GetPasswordHash(string password)
+    /// <summary>
+    /// Hashes marked with this were made by PBKDF2; the others are a single SHA-512 pass.
+    /// </summary>
+    public const string SlowHashMark = "pbkdf2:";
+    /// <summary>
+    /// PBKDF2 with many rounds, so a hash that leaks is slow to brute-force; with slow false, the
+    /// single SHA-512 pass that hashes stored before hold.
+    /// </summary>
+    public string GetPasswordHash(string password, bool slow = true)
     {
+        if (slow)
+        {
+            return SlowHashMark + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(PasswordSalt), 210000, HashAlgorithmName.SHA512, 64));
+        }
         string saltedPassword = password + PasswordSalt;
         using (var sha = SHA512.Create())
         {
@@ -36,7 +48,7 @@ public class Account
     }
     public bool PasswordCorrect(string password)
     {
-        string checkingAgainst = GetPasswordHash(password);
+        string checkingAgainst = GetPasswordHash(password, PasswordHash.StartsWith(SlowHashMark));
         return PasswordHash == checkingAgainst;
     }
 }

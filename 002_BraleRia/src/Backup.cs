@@ -45,13 +45,17 @@ public class Backup
             Root = Root.WithoutHashes(),
         };
     }
-    public FilesystemEntry GetEntryFromPath(UnixPath path)
+    /// <summary>
+    /// Follows links, at most 40 of them as the system does, so links in a loop end in an
+    /// IOException instead of endless recursion.
+    /// </summary>
+    public FilesystemEntry GetEntryFromPath(UnixPath path, int linksFollowed = 0)
     {
         if (path.Path == "/")
         {
             return Root;
         }
-        var folder = GetEntryFromPath(path.Parent);
+        var folder = GetEntryFromPath(path.Parent, linksFollowed);
         if (folder.Type != FilesystemEntryType.Dir)
         {
             throw new DirectoryNotFoundException(path.Parent.Path);
@@ -69,6 +73,10 @@ public class Backup
                         }
                     case FilesystemEntryType.Symlink:
                         {
+                            if (++linksFollowed > 40)
+                            {
+                                throw new IOException("Too many levels of symbolic links: " + path.Path);
+                            }
                             if (!ent.PointsTo.StartsWith("/"))
                             {
                                 var relative = path.Parent;
@@ -83,7 +91,7 @@ public class Backup
                                         relative /= segment;
                                     }
                                 }
-                                return GetEntryFromPath(relative);
+                                return GetEntryFromPath(relative, linksFollowed);
                             }
                             else
                             {
@@ -99,7 +107,7 @@ public class Backup
                                         relative /= segment;
                                     }
                                 }
-                                return GetEntryFromPath(relative);
+                                return GetEntryFromPath(relative, linksFollowed);
                             }
                         }
                 }

@@ -111,6 +111,12 @@ namespace BraleRia
                     }
                     var account = accounts.FindOne(a => a.Username == username);
                     if (account == null || !account.PasswordCorrect(password)) return new LoginResult();
+                    // A hash kept from before PBKDF2 is replaced now that the password is known.
+                    if (!account.PasswordHash.StartsWith(Account.SlowHashMark))
+                    {
+                        account.PasswordHash = account.GetPasswordHash(password);
+                        accounts.Update(account);
+                    }
                     var key = new AccessKey { UserId = account.Id, DeviceName = deviceName, CreationDate = DateTime.Now };
                     key.NewKey();
                     db.GetCollection<AccessKey>("access_keys").Insert(key);

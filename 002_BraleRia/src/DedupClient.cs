@@ -115,11 +115,12 @@ namespace BraleRia
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authkey);
             using (HttpResponseMessage resp = await clt.SendAsync(req, token))
             {
+                // A failed upload throws, so no backup lists a block that the server lacks.
+                resp.EnsureSuccessStatusCode();
                 if (resp.StatusCode == HttpStatusCode.OK)
                 {
                     var responseHash = await resp.Content.ReadAsStringAsync();
-                    // A 200 reply must echo the block's hash. Any other status is ignored here, so
-                    // a failed upload does not throw.
+                    // A 200 reply must echo the block's hash.
                     if (responseHash != hash) throw new BackupFailedException(responseHash, hash);
                 }
             }
@@ -233,6 +234,8 @@ namespace BraleRia
                 progress = bar.AsProgress<double>();
             }
             else if (ShowProgress) Console.WriteLine("Stream is not seekable");
+            // The bar is disposed however the loop ends: done, cancelled or failed.
+            using ProgressBar disposedAtEnd = bar;
             do
             {
                 read = await ReadAsync(file, buffer, token);
@@ -243,7 +246,8 @@ namespace BraleRia
                 // entry's Length.
                 string hash = DedupStorage.Sha512Hash(buffer);
                 // The hash is yielded before the block is checked or uploaded, so an entry may
-                // list a hash whose upload was later cancelled or failed.
+                // list a hash whose upload was later cancelled or failed; such an entry is never
+                // saved, as a cancelled backup is not written and a failed upload throws.
                 yield return hash;
                 if (!await HasBlockAsync(authkey, hash, token))
                 {
@@ -254,7 +258,6 @@ namespace BraleRia
                 if (ShowProgress && file.CanSeek)
                     progress?.Report((double)offset / file.Length);
             } while (read == buffer.Length);
-            if (ShowProgress) bar?.Dispose();
             // For an unseekable stream the length is only known once every block is read, so it is
             // reported back through the callback at the end.
             if (!file.CanSeek) length(offset);
@@ -264,7 +267,7 @@ namespace BraleRia
         {
             HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, url + "/api/v1/Backup");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authkey);
-            HttpResponseMessage resp = await clt.SendAsync(req);
+            using HttpResponseMessage resp = await clt.SendAsync(req);
             resp.EnsureSuccessStatusCode();
             string body = await resp.Content.ReadAsStringAsync();
             // Null items in the server's list are skipped.
@@ -279,7 +282,7 @@ namespace BraleRia
         {
             HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, $"{url}/api/v1/Backup?id={id}&noHashes={noHashes}");
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authkey);
-            HttpResponseMessage resp = await clt.SendAsync(req);
+            using HttpResponseMessage resp = await clt.SendAsync(req);
             resp.EnsureSuccessStatusCode();
             string body = await resp.Content.ReadAsStringAsync();
             return NJson.JsonConvert.DeserializeObject<Backup>(body);
@@ -315,6 +318,8 @@ namespace BraleRia
                         progress = bar.AsProgress<double>();
                     }
                     else if (ShowProgress) Console.WriteLine("Stream is not seekable");
+                    // The bar is disposed however the restore ends, failed included.
+                    using ProgressBar disposedAtEnd = bar;
 
                     await RestoreFileAsync(key, id, srcPath.Path, file, new Progress<long>((e) =>
                     {
@@ -333,8 +338,6 @@ namespace BraleRia
                             }
                         }
                     }), token);
-
-                    if (ShowProgress && file.CanSeek) bar.Dispose();
                 }
             }
             else if (entry.Type == FilesystemEntryType.Symlink)
@@ -381,6 +384,13 @@ namespace BraleRia
                 // left as it is.
                 if (resp.StatusCode == HttpStatusCode.RequestedRangeNotSatisfiable) return;
                 resp.EnsureSuccessStatusCode();
+                // 200 instead of 206 means the range was not honoured and the whole file follows,
+                // so it replaces what is there instead of being appended to it.
+                if (resp.StatusCode == HttpStatusCode.OK && offset > 0)
+                {
+                    strm.SetLength(0);
+                    offset = 0;
+                }
                 int read = 0;
                 using (Stream srcStrm = await resp.Content.ReadAsStreamAsync())
                 {
