@@ -6,9 +6,12 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
+using LiteDB;
 using Newtonsoft.Json.Linq;
+using SimpleNotes;
 using Xunit;
 
 namespace Tests;
@@ -59,9 +62,9 @@ public class SimpleNotesTests : IClassFixture<SimpleNotesFixture>
     /// <summary>
     /// A user of its own, added by the first user.
     /// </summary>
-    static async Task<string> NewUserAsync()
+    static async Task<string> NewUserAsync(string name = null)
     {
-        var name = "user" + Guid.NewGuid().ToString("N");
+        name ??= "user" + Guid.NewGuid().ToString("N");
         var added = await First.PostAsync("/adduser", Form("username", name, "password", Password, "password_confirm", Password));
         Assert.Equal(HttpStatusCode.Redirect, added.StatusCode);
         return name;
@@ -92,6 +95,20 @@ public class SimpleNotesTests : IClassFixture<SimpleNotesFixture>
         Assert.Equal(HttpStatusCode.Redirect, (await user.PostAsync("/changepassword", Form("old_password", Password, "password", "user-password2", "password_confirm", "user-password2"))).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await user.GetAsync("/")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await Client(name, "user-password2").GetAsync("/")).StatusCode);
+
+        // Passwords are kept as a slow hash; one kept as a single SHA-512 pass, as before, still
+        // logs in and is replaced then.
+        using var db = new LiteDatabase(new MemoryStream());
+        var users = db.GetCollection<User>("users");
+        var stored = new User { Username = "stored" };
+        stored.SetPassword(Password);
+        var singlePass = Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(stored.Salt + Password)));
+        Assert.NotEqual(singlePass, stored.HashedPassword);
+        stored.HashedPassword = singlePass;
+        users.Insert(stored);
+        Assert.True(User.ValidUser(users, "stored", Password));
+        Assert.NotEqual(singlePass, User.FindUser(users, "stored").HashedPassword);
+        Assert.True(User.ValidUser(users, "stored", Password));
     }
 
     [Fact]
@@ -121,6 +138,11 @@ public class SimpleNotesTests : IClassFixture<SimpleNotesFixture>
         await user.GetAsync("/delete?confirm=true");
         Assert.DoesNotContain("Work", await user.GetStringAsync("/"));
         Assert.Contains("Kept", await other.GetStringAsync("/"));
+
+        // Names that differ only in a character outside the basic plane keep their notes apart.
+        var smiling = Client(await NewUserAsync(name + "\U0001F600"), Password);
+        await smiling.PostAsync("/", Form("title", "Smiling", "body", "s"));
+        Assert.DoesNotContain("Smiling", await Client(await NewUserAsync(name + "\U0001F601"), Password).GetStringAsync("/"));
     }
 
     [Fact]
@@ -145,5 +167,10 @@ public class SimpleNotesTests : IClassFixture<SimpleNotesFixture>
         Assert.Single((await Json(user.GetAsync("/api/note")))["notes"]);
         Assert.Equal(1, (int)(await Json(user.DeleteAsync("/api/note")))["count"]);
         Assert.Empty((await Json(user.GetAsync("/api/note")))["notes"]);
+
+        // A body that is no JSON gets a short error, not the exception's insides.
+        var error = await Json(user.PostAsync("/api/note", new StringContent("{not json")));
+        Assert.False((bool)error["success"]);
+        Assert.Equal(JTokenType.String, error["error"].Type);
     }
 }

@@ -77,12 +77,13 @@ public static class Program
     {
         var noteworthychars = new Func<char, bool>(c => char.IsLetterOrDigit(c) || c == '$' || c == '_');
         var sb = new StringBuilder();
-        foreach (var c in text)
+        for (var i = 0; i < text.Length; i++)
         {
-            // Non English text characters into byte form
+            var c = text[i];
+            // Non English text characters into byte form, a surrogate pair as the one character it makes
             if (c > 127)
             {
-                foreach (var b in Encoding.UTF8.GetBytes($"{c}"))
+                foreach (var b in Encoding.UTF8.GetBytes(char.IsSurrogatePair(text, i) ? text.Substring(i++, 2) : $"{c}"))
                 {
                     sb.Append($"${b.ToString("X2")}");
                 }
@@ -333,12 +334,12 @@ public static class Program
                     }
                     catch (Exception e)
                     {
-                        // Something has gone wrong.
+                        // Something has gone wrong. The details stay in the server's output.
                         Console.WriteLine(e);
                         await ctx.SendJsonAsync(new
                         {
                             success = false,
-                            error = e
+                            error = e.Message
                         });
                     }
                 }, method);

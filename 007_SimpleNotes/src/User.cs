@@ -25,13 +25,32 @@ public class User
         {
             return false;
         }
-        return u.CorrectPassword(password);
+        if (!u.CorrectPassword(password))
+        {
+            return false;
+        }
+        // A password kept from before PBKDF2 gets the slow hash now that it is known
+        if (!u.HashedPassword.StartsWith(SlowHashMark))
+        {
+            u.SetPassword(password);
+            users.Update(u);
+        }
+        return true;
+    }
+
+    // Hashes marked with this were made by PBKDF2, the others are a single SHA-512 pass
+    const string SlowHashMark = "pbkdf2:";
+
+    // PBKDF2 with many rounds, so a hash that leaks is slow to brute-force
+    string SlowHash(string password)
+    {
+        return SlowHashMark + Convert.ToBase64String(Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(Salt), 210000, HashAlgorithmName.SHA512, 64));
     }
 
     public bool CorrectPassword(string password)
     {
         var saltedPassword = Salt + password;
-        var hash = Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(saltedPassword)));
+        var hash = HashedPassword.StartsWith(SlowHashMark) ? SlowHash(password) : Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(saltedPassword)));
         return HashedPassword == hash;
     }
 
@@ -44,8 +63,7 @@ public class User
     {
         var saltBytes = RandomNumberGenerator.GetBytes(32); // set bytes of salt
         Salt = Convert.ToBase64String(saltBytes);
-        var saltedPassword = Salt + password;
-        this.HashedPassword = Convert.ToBase64String(SHA512.HashData(Encoding.UTF8.GetBytes(saltedPassword)));
+        this.HashedPassword = SlowHash(password);
     }
 
     public static User? FindUser(ILiteCollection<User> users, string username)
