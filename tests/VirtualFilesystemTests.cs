@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Seltezo.VirtualFilesystem;
 using Seltezo.VirtualFilesystem.Extensions;
 using Seltezo.VirtualFilesystem.Filesystems;
@@ -23,7 +24,7 @@ public class VirtualFilesystemTests
     }
 
     [Fact]
-    public void L1_PointersTextBytesAndCopyAndMoveBetweenFilesystems()
+    public async Task L1_PointersTextBytesAndCopyAndMoveBetweenFilesystems()
     {
         var local = new LocalFileSystem();
         var temp = UnixPath.FromLocal(Programs.NewFolder());
@@ -43,6 +44,9 @@ public class VirtualFilesystemTests
         Assert.Equal(new[] { "inner", "renamed.txt" }, docs.Entries.Select(e => e.Name).Order());
         Assert.True(docs["inner/data.bin"].IsFilePointer);
 
+        // A longer file already at the destination is replaced, not written over in part.
+        right.OpenDirectory("/copied").Create();
+        right.WriteAllText("/copied/renamed.txt", "an older and much longer text");
         var copied = new Recorder();
         Assert.True(left.CopyDirectory(right, "/docs", "/copied", copied));
         var last = copied.Reports.Last(r => r.SourcePath.Path == "/docs/inner/data.bin");
@@ -55,6 +59,30 @@ public class VirtualFilesystemTests
         Assert.Equal(new byte[10000], right.ReadAllBytes("/moved/inner/data.bin"));
         Assert.Equal("note text", right.ReadAllText("/copied/renamed.txt", Encoding.UTF8));
         Assert.Contains(moved.Reports, r => r.SourcePath.Path == "/docs/renamed.txt" && r.Progress == 100);
+        right.WriteAllText("/copied/renamed.txt", "an older and much longer text");
+        Assert.True(await right.CopyFileAsync("/moved/renamed.txt", "/copied/renamed.txt"));
+        Assert.Equal("note text", right.ReadAllText("/copied/renamed.txt", Encoding.UTF8));
+
+        // A file that can't be written fails the copy or move of its folder, and the move keeps it.
+        using (right.Open("/copied/renamed.txt", FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.False(right.CopyDirectory("/moved", "/copied"));
+            Assert.False(right.MoveDirectory(right, "/moved", "/copied"));
+        }
+        Assert.Equal("note text", right.ReadAllText("/moved/renamed.txt", Encoding.UTF8));
+
+        // A recursive delete removes a link to a folder, not what that folder holds.
+        local.CreateDirectory(temp / "outside");
+        local.WriteAllText(temp / "outside" / "kept.txt", "kept");
+        for (var i = 0; i < 2; i++)
+        {
+            local.CreateDirectory(temp / "tree");
+            local.CreateSymlink(temp / "outside", temp / "tree" / "link");
+            if (i == 0) local.DeleteDirectory(temp / "tree", true);
+            else await local.DeleteDirectoryAsync(temp / "tree", true);
+            Assert.False(local.DirectoryExists(temp / "tree"));
+            Assert.True(local.FileExists(temp / "outside" / "kept.txt"));
+        }
         local.DeleteDirectory(temp, true);
     }
 

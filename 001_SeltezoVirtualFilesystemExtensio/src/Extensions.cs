@@ -305,15 +305,14 @@ namespace Seltezo.VirtualFilesystem.Extensions
                 foreach (var dir in srcfs.EnumerateDirectories(source))
                 {
                     var dst = destination / dir.Name;
-                    // The bool result of the child move is not checked here, so the loop continues
-                    // with the next entry.
-                    MoveDirectory(srcfs, destfs, dir, dst, progress, bufferLength, true);
+                    // The first child that fails to move stops the move, and the source is kept.
+                    if (!MoveDirectory(srcfs, destfs, dir, dst, progress, bufferLength, true)) return false;
 
                 }
                 foreach (var file in srcfs.EnumerateFiles(source))
                 {
                     var dst = destination / file.Name;
-                    MoveFile(srcfs, destfs, file, dst, progress, bufferLength);
+                    if (!MoveFile(srcfs, destfs, file, dst, progress, bufferLength)) return false;
                 }
             } catch (Exception)
             {
@@ -365,7 +364,7 @@ namespace Seltezo.VirtualFilesystem.Extensions
         /// </summary>
         /// <param name="fs">The filesystem</param>
         /// <param name="path">The path of directory whose directories will be listed</param>
-        public static async Task<UnixPath[]> GetDirectoriesAsync(this IVirtualFilesystem fs, UnixPath path, CancellationToken token = default) => await fs.EnumerateDirectoriesAsync(path, default).ToArrayAsync(token);
+        public static async Task<UnixPath[]> GetDirectoriesAsync(this IVirtualFilesystem fs, UnixPath path, CancellationToken token = default) => await fs.EnumerateDirectoriesAsync(path, token).ToArrayAsync(token);
         /// <summary>
         /// Deletes a directory. If <paramref name="recursive"/> is true, its contents are deleted too.
         /// </summary>
@@ -442,7 +441,7 @@ namespace Seltezo.VirtualFilesystem.Extensions
                 // the copy can update it.
                 laccess = await srcfs.GetLastAccessTimeAsync(source, default);
                 // An existing destination directory is merged into. Files with the same name are
-                // written into through OpenOrCreate in CopyFileAsync.
+                // replaced through Create in CopyFileAsync.
                 if (!await destfs.DirectoryExistsAsync(destination, token))
                     await destfs.CreateDirectoryAsync(destination, token);
                 await foreach (var dir in srcfs.EnumerateDirectoriesAsync(source, token))
@@ -491,7 +490,7 @@ namespace Seltezo.VirtualFilesystem.Extensions
                 if (await destfs.DirectoryExistsAsync(destination, token))
                     destination /= source.Name;
                 using (var src = await srcfs.OpenAsync(source, FileMode.Open, FileAccess.Read, FileShare.Read, token))
-                using (var dest = await destfs.OpenAsync(destination, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, token))
+                using (var dest = await destfs.OpenAsync(destination, FileMode.Create, FileAccess.Write, FileShare.None, token))
                 {
                     byte[] buffer = new byte[bufferLength];
                     int read = 0;
@@ -553,7 +552,7 @@ namespace Seltezo.VirtualFilesystem.Extensions
                 if (destfs.DirectoryExists(destination))
                     destination /= source.Name;
                 using (var src = srcfs.Open(source, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (var dest = destfs.Open(destination, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+                using (var dest = destfs.Open(destination, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     byte[] buffer = new byte[bufferLength];
                     int read = 0;
@@ -611,15 +610,14 @@ namespace Seltezo.VirtualFilesystem.Extensions
                 foreach (var dir in fs.EnumerateDirectories(source))
                 {
                     var dst = destination / dir.Name;
-                    // The child's bool result is not checked, so one failed subdirectory does not
-                    // stop the rest of the copy.
-                    CopyDirectory(fs, destfs, dir, dst, progress, bufferLength);
+                    // The first child that fails to copy stops the copy, which then returns false.
+                    if (!CopyDirectory(fs, destfs, dir, dst, progress, bufferLength)) return false;
 
                 }
                 foreach (var file in fs.EnumerateFiles(source))
                 {
                     var dst = destination / file.Name;
-                    CopyFile(fs, destfs, file, dst, progress, bufferLength);
+                    if (!CopyFile(fs, destfs, file, dst, progress, bufferLength)) return false;
                 }
             } catch (Exception)
             {

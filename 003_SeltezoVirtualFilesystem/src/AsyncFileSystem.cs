@@ -68,12 +68,12 @@ namespace Seltezo.VirtualFilesystem
         public virtual void DeleteDirectory(UnixPath path, bool recursive)
         {
             // Children are removed depth-first so that the directory is already emptied when the
-            // final non-recursive call runs.
+            // final non-recursive call runs. A link to a folder is removed itself, never followed.
             if (recursive)
             {
                 foreach (var g in EnumerateFileSystemEntries(path))
                 {
-                    if (DirectoryExists(g))
+                    if (DirectoryExists(g) && !SymlinkExists(g))
                         DeleteDirectory(g, true);
                     else
                         DeleteFile(g);
@@ -86,13 +86,14 @@ namespace Seltezo.VirtualFilesystem
         {
             if (recursive)
             {
-                await foreach (var g in EnumerateFileSystemEntriesAsync(path))
+                await foreach (var g in EnumerateFileSystemEntriesAsync(path, token))
                 {
                     // On cancellation this returns without deleting the remaining entries or the
                     // directory itself, and without throwing, so callers cannot tell a partial
                     // delete from a full one.
                     if (token.IsCancellationRequested) return;
-                    if (await DirectoryExistsAsync(g))
+                    // As above, a link to a folder is removed itself, never followed.
+                    if (await DirectoryExistsAsync(g, token) && !await SymlinkExistsAsync(g, token))
                         await DeleteDirectoryAsync(g, true, token);
                     else
                         await DeleteFileAsync(g, token);
@@ -191,19 +192,31 @@ namespace Seltezo.VirtualFilesystem
         {
             // MoveNextAsync is driven one item at a time, so the async source is only advanced as
             // far as the caller enumerates. DisposeAsync runs once the source reports no more
-            // items.
+            // items, the caller stops early or an error ends the listing.
             var enumerator = EnumerateDirectoriesAsync(path).GetAsyncEnumerator();
-            while (Task.Run(async () => await enumerator.MoveNextAsync()).GetAwaiter().GetResult())
-                yield return enumerator.Current;
-            Task.Run(async () => await enumerator.DisposeAsync()).Wait();
+            try
+            {
+                while (Task.Run(async () => await enumerator.MoveNextAsync()).GetAwaiter().GetResult())
+                    yield return enumerator.Current;
+            }
+            finally
+            {
+                Task.Run(async () => await enumerator.DisposeAsync()).Wait();
+            }
         }
 
         public virtual IEnumerable<UnixPath> EnumerateFiles(UnixPath path)
         {
             var enumerator = EnumerateFilesAsync(path).GetAsyncEnumerator();
-            while (Task.Run(async () => await enumerator.MoveNextAsync()).GetAwaiter().GetResult())
-                yield return enumerator.Current;
-            Task.Run(async () => await enumerator.DisposeAsync()).Wait();
+            try
+            {
+                while (Task.Run(async () => await enumerator.MoveNextAsync()).GetAwaiter().GetResult())
+                    yield return enumerator.Current;
+            }
+            finally
+            {
+                Task.Run(async () => await enumerator.DisposeAsync()).Wait();
+            }
         }
 
         public virtual async IAsyncEnumerable<UnixPath> EnumerateFilesAsync(UnixPath path, [System.Runtime.CompilerServices.EnumeratorCancellation]CancellationToken token = default)
@@ -335,16 +348,28 @@ namespace Seltezo.VirtualFilesystem
         public IEnumerable<UnixPath> EnumerateFileSystemEntries(UnixPath path)
         {
             var enumerator = EnumerateFileSystemEntriesAsync(path).GetAsyncEnumerator();
-            while (Task.Run(async () => await enumerator.MoveNextAsync()).GetAwaiter().GetResult())
-                yield return enumerator.Current;
-            Task.Run(async () => await enumerator.DisposeAsync()).Wait();
+            try
+            {
+                while (Task.Run(async () => await enumerator.MoveNextAsync()).GetAwaiter().GetResult())
+                    yield return enumerator.Current;
+            }
+            finally
+            {
+                Task.Run(async () => await enumerator.DisposeAsync()).Wait();
+            }
         }
         public IEnumerable<UnixPath> EnumerateSymlinks(UnixPath path)
         {
             var enumerator = EnumerateSymlinksAsync(path).GetAsyncEnumerator();
-            while (Task.Run(async () => await enumerator.MoveNextAsync()).GetAwaiter().GetResult())
-                yield return enumerator.Current;
-            Task.Run(async () => await enumerator.DisposeAsync()).Wait();
+            try
+            {
+                while (Task.Run(async () => await enumerator.MoveNextAsync()).GetAwaiter().GetResult())
+                    yield return enumerator.Current;
+            }
+            finally
+            {
+                Task.Run(async () => await enumerator.DisposeAsync()).Wait();
+            }
         }
         /// <summary>
         /// This is the single listing source; the file, directory and symlink listings all filter

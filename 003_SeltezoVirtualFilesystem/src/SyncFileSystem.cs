@@ -56,8 +56,8 @@ namespace Seltezo.VirtualFilesystem
         public abstract void DeleteDirectory(UnixPath path);
         /// <summary>
         /// Children are removed before their parent, so the non-recursive overload always receives
-        /// an emptied folder when recursive is true. Entries for which DirectoryExists is false are
-        /// passed to DeleteFile.
+        /// an emptied folder when recursive is true. Entries for which DirectoryExists is false, and
+        /// links, are passed to DeleteFile, so a link to a folder is removed and never followed.
         /// </summary>
         public virtual void DeleteDirectory(UnixPath path, bool recursive)
         {
@@ -65,7 +65,7 @@ namespace Seltezo.VirtualFilesystem
             {
                 foreach (var entry in EnumerateFileSystemEntries(path))
                 {
-                    if (DirectoryExists(entry))
+                    if (DirectoryExists(entry) && !SymlinkExists(entry))
                     {
                         // recursively delete
                         DeleteDirectory(entry, true);
@@ -99,7 +99,8 @@ namespace Seltezo.VirtualFilesystem
                 await foreach (var entry in EnumerateFileSystemEntriesAsync(path, default)) 
                 {
                     if (token.IsCancellationRequested) return;
-                    if (await DirectoryExistsAsync(entry))
+                    // As in DeleteDirectory, a link to a folder is removed, never followed.
+                    if (await DirectoryExistsAsync(entry) && !await SymlinkExistsAsync(entry))
                     {
                         // recursively delete
                         await DeleteDirectoryAsync(entry, true, token);
