@@ -28,7 +28,8 @@ namespace Seltezo.VirtualFilesystem
                     // gives "C:\Users\x".
                     fileParts.Add(partnum == 1 ? Parts[partnum].ToUpper() + ":" : Parts[partnum]);
                 }
-                return string.Join("\\", fileParts);
+                // The drive alone gets its root, "C:\", as "C:" names the drive's current folder.
+                return string.Join("\\", fileParts) + (Parts.Length == 2 ? "\\" : "");
             }
             return Path;
         }
@@ -43,6 +44,12 @@ namespace Seltezo.VirtualFilesystem
                 //convert to linux path for platforms
                 // it will use lower case drive letters and linux paths for mount
                 var isVirtualMountPoint = path.Split(new[] { ':' }, 2);
+                // A path with no drive, such as the empty one of a missing special folder, keeps
+                // its parts without a mount, as ToLocal gives "" for the root.
+                if (isVirtualMountPoint.Length == 1)
+                {
+                    return new UnixPath(path.Split('\\'));
+                }
                 var fileParts = new List<string>();
                 fileParts.Add("mnt");
                 fileParts.Add(isVirtualMountPoint[0].ToLower());
