@@ -167,8 +167,10 @@ internal class Program
                 proc.StartInfo.ArgumentList.Add(endpoint.TrimEnd('/') + "/data/");
                 proc.StartInfo.ArgumentList.Add(path);
                 proc.StartInfo.UseShellExecute = false;
-                proc.StartInfo.RedirectStandardOutput = true;
-                proc.StartInfo.RedirectStandardError = true;
+                // httpdirfs writes to tbkp's own output: a pipe that nobody reads could block it,
+                // or end it once closed.
+                proc.StartInfo.RedirectStandardOutput = false;
+                proc.StartInfo.RedirectStandardError = false;
                 proc.Start();
             }
         }
@@ -374,8 +376,10 @@ internal class Program
                 }
 
                 var fileSystem = new LocalFileSystem();
-                var backupClient = new BraleRia.DedupClient(endpoint, !silent);
-                await backupClient.BackupAsync(accessKey, fileSystem.GetSubdirFilesystem(pathToBackup), tag);
+                using (var backupClient = new BraleRia.DedupClient(endpoint, !silent))
+                {
+                    await backupClient.BackupAsync(accessKey, fileSystem.GetSubdirFilesystem(pathToBackup), tag);
+                }
 
                 break;
             case "backupex":
