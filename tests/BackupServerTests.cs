@@ -1,9 +1,9 @@
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using BraleRia;
