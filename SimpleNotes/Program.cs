@@ -106,7 +106,7 @@ public static class Program
     }
 
 
-    public static ILiteCollection<Note> GetCollection2(this ILiteDatabase db, ServerContext ctx)
+    public static ILiteCollection<Note> GetNotes(this ILiteDatabase db, ServerContext ctx)
     {
         return db.GetCollection<Note>("notes_" + Clean(ctx.GetUserName()));
     }
@@ -182,7 +182,7 @@ public static class Program
                     if (ctx.QueryParams.TryGetFirst("id", out var id) && long.TryParse(id, out var idL))
                     {
                         // Existing note
-                        var note = db.GetCollection2(ctx).FindById(idL);
+                        var note = db.GetNotes(ctx).FindById(idL);
                         if (note == null)
                         {
                             await ctx.SendRedirectAsync("/");
@@ -193,7 +193,7 @@ public static class Program
                             {
                                 note.Title = title;
                                 note.Body = body;
-                                db.GetCollection2(ctx).Update(note);
+                                db.GetNotes(ctx).Update(note);
                             }
                             await ctx.SendTextAsync(CreateIndex(note.Title, ExistingNoteForm(note)), "text/html");
                         }
@@ -206,9 +206,9 @@ public static class Program
                             var note = new Note();
                             note.Title = title;
                             note.Body = body;
-                            db.GetCollection2(ctx).Insert(note);
+                            db.GetNotes(ctx).Insert(note);
                         }
-                        await ctx.SendTextAsync(MainIndex(db.GetCollection2(ctx).FindAll()), "text/html");
+                        await ctx.SendTextAsync(MainIndex(db.GetNotes(ctx).FindAll()), "text/html");
                     }
                 }, method);
             }
@@ -226,7 +226,7 @@ public static class Program
 
                             if (ctx.QueryParams.TryGetFirst("id", out var id) && long.TryParse(id, out var idL))
                             {
-                                var result = db.GetCollection2(ctx).Delete(idL);
+                                var result = db.GetNotes(ctx).Delete(idL);
                                 await ctx.SendJsonAsync(new
                                 {
                                     success = result
@@ -235,7 +235,7 @@ public static class Program
                             }
                             else
                             {
-                                var count = db.GetCollection2(ctx).DeleteAll();
+                                var count = db.GetNotes(ctx).DeleteAll();
                                 await ctx.SendJsonAsync(new
                                 {
                                     success = true,
@@ -258,14 +258,14 @@ public static class Program
                             }
 
                             var note = await ctx.ReadJsonAsync<Note>();
-                            var existing = note.Id == 0 ? null : db.GetCollection2(ctx).FindById(note.Id);
+                            var existing = note.Id == 0 ? null : db.GetNotes(ctx).FindById(note.Id);
                             if (existing == null)
                             {
-                                note.Id = db.GetCollection2(ctx).Insert(note);
+                                note.Id = db.GetNotes(ctx).Insert(note);
                             }
                             else
                             {
-                                db.GetCollection2(ctx).Update(note);
+                                db.GetNotes(ctx).Update(note);
                             }
                             await ctx.SendJsonAsync(new
                             {
@@ -286,7 +286,7 @@ public static class Program
 
                             if (ctx.QueryParams.TryGetFirst("id", out var id) && long.TryParse(id, out var idL))
                             {
-                                var result = db.GetCollection2(ctx).FindById(idL);
+                                var result = db.GetNotes(ctx).FindById(idL);
                                 if (result == null)
                                 {
                                     await ctx.SendJsonAsync(new
@@ -305,7 +305,7 @@ public static class Program
                             else if (!justKeys)
                             {
                                 var notes = new List<Note>();
-                                foreach (var note in db.GetCollection2(ctx).FindAll())
+                                foreach (var note in db.GetNotes(ctx).FindAll())
                                 {
                                     notes.Add(note);
                                 }
@@ -319,7 +319,7 @@ public static class Program
                             else
                             {
                                 var keys = new List<long>();
-                                foreach (var note in db.GetCollection2(ctx).FindAll())
+                                foreach (var note in db.GetNotes(ctx).FindAll())
                                 {
                                     keys.Add(note.Id);
                                 }
@@ -352,7 +352,7 @@ public static class Program
                 {
                     if (ctx.QueryParams.TryGetFirst("confirm", out var confirm) && confirm == "true" && !IsCrossSiteRequest(ctx))
                     {
-                        db.GetCollection2(ctx).Delete(idL);
+                        db.GetNotes(ctx).Delete(idL);
                         await ctx.SendRedirectAsync("/");
                     }
                     else
@@ -364,7 +364,7 @@ public static class Program
                 {
                     if (ctx.QueryParams.TryGetFirst("confirm", out var confirm) && confirm == "true" && !IsCrossSiteRequest(ctx))
                     {
-                        db.GetCollection2(ctx).DeleteAll();
+                        db.GetNotes(ctx).DeleteAll();
                         await ctx.SendRedirectAsync("/");
                     }
                     else
@@ -376,12 +376,12 @@ public static class Program
 
             var userCollection = db.GetCollection<User>("users");
 
-            var server2 = new BasicAuthServer((user, pass) =>
+            var authServer = new BasicAuthServer((user, pass) =>
             {
                 return User.ValidUser(userCollection, user, pass);
             }, server, "NotesRealm");
 
-            server2.StartServer(19428);
+            authServer.StartServer(19428);
         }
     }
 }
