@@ -9,9 +9,9 @@ internal class Program
 {
     static async Task Main(string[] args)
     {
-        List<KeyValuePair<string, string>> newArgs = new();
+        List<KeyValuePair<string, string>> flags = new();
 
-        string ar = "";
+        string verb = "";
         var positionalArguments = new List<string>();
 
         // Combine with file
@@ -40,7 +40,7 @@ internal class Program
                 return;
             }
 
-            ar = args[0];
+            verb = args[0];
             bool stop = false;
             for (int i = 1; i < args.Length; i++)
             {
@@ -53,14 +53,14 @@ internal class Program
                     string arg = args[i].TrimStart('-');
                     if (arg == "help")
                     {
-                        Help(ar);
+                        Help(verb);
                         return;
                     }
 
                     if (i + 1 < args.Length)
                     {
                         string val = args[++i];
-                        newArgs.Add(new KeyValuePair<string, string>(arg, val));
+                        flags.Add(new KeyValuePair<string, string>(arg, val));
                     }
                 }
                 else
@@ -77,7 +77,7 @@ internal class Program
 
         bool tryGetVal(string key, out string val)
         {
-            foreach (var v in GetMultipleV(key))
+            foreach (var v in GetValues(key))
             {
                 val = v;
                 return true;
@@ -86,9 +86,9 @@ internal class Program
             return false;
         }
 
-        IEnumerable<string> GetMultipleV(string key)
+        IEnumerable<string> GetValues(string key)
         {
-            foreach (var a in newArgs)
+            foreach (var a in flags)
             {
                 if (a.Key == key)
                 {
@@ -175,7 +175,7 @@ internal class Program
             }
         }
 
-        switch (ar)
+        switch (verb)
         {
             case "login":
                 {
@@ -259,7 +259,7 @@ internal class Program
                 {
                     if (positionalArguments.Count > 0)
                     {
-                        PerformBackgroundUnount(positionalArguments[0]);
+                        PerformBackgroundUnmount(positionalArguments[0]);
                     }
                     else
                     {
@@ -270,7 +270,7 @@ internal class Program
                             return;
                         }
 
-                        PerformBackgroundUnount(path);
+                        PerformBackgroundUnmount(path);
                     }
                 }
                 break;
@@ -395,53 +395,53 @@ internal class Program
                     tag = t2;
                 }
 
-                var fileSystemM = new LocalFileSystem();
-                ZioMountableWrapper fileSystem2;
+                var localFileSystem = new LocalFileSystem();
+                ZioMountableWrapper mountedFileSystem;
                 if (positionalArguments.Count > 0)
                 {
-                    var pathToBackupM = new UnixPath(Path.GetFullPath(positionalArguments[0]));
-                    fileSystem2 = ZioMountableWrapper.Create(fileSystemM.GetSubdirFilesystem(pathToBackupM), true);
+                    var rootPath = new UnixPath(Path.GetFullPath(positionalArguments[0]));
+                    mountedFileSystem = ZioMountableWrapper.Create(localFileSystem.GetSubdirFilesystem(rootPath), true);
                 }
                 else
                 {
-                    fileSystem2 = ZioMountableWrapper.Create(true);
+                    mountedFileSystem = ZioMountableWrapper.Create(true);
                 }
 
 
-                foreach (var v in GetMultipleV("v"))
+                foreach (var v in GetValues("v"))
                 {
-                    var s3 = v.Split(':');
-                    if (s3.Length == 2)
+                    var hostAndBackupPath = v.Split(':');
+                    if (hostAndBackupPath.Length == 2)
                     {
-                        if (s3[0].StartsWith("\\con\\"))
+                        if (hostAndBackupPath[0].StartsWith("\\con\\"))
                         {
-                            var s2_ = s3[0].Replace("\\con\\", "").Split(new char[] { '\\' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                            s3[0] = s2_[0] + ":\\";
-                            if (s2_.Length > 1)
-                                s3[0] += s2_[1];
+                            var driveAndPath = hostAndBackupPath[0].Replace("\\con\\", "").Split(new char[] { '\\' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                            hostAndBackupPath[0] = driveAndPath[0] + ":\\";
+                            if (driveAndPath.Length > 1)
+                                hostAndBackupPath[0] += driveAndPath[1];
                         }
-                        fileSystem2.Mount(UnixPath.FromLocal(s3[1]), fileSystemM.GetSubdirFilesystem(new UnixPath(UnixPath.FromLocal(s3[0]))));
+                        mountedFileSystem.Mount(UnixPath.FromLocal(hostAndBackupPath[1]), localFileSystem.GetSubdirFilesystem(UnixPath.FromLocal(hostAndBackupPath[0])));
                     }
                 }
-                foreach (var v in GetMultipleV("volume"))
+                foreach (var v in GetValues("volume"))
                 {
-                    var s3 = v.Split(':');
-                    if (s3.Length == 2)
+                    var hostAndBackupPath = v.Split(':');
+                    if (hostAndBackupPath.Length == 2)
                     {
-                        if (s3[0].StartsWith("\\con\\"))
+                        if (hostAndBackupPath[0].StartsWith("\\con\\"))
                         {
-                            var s2_ = s3[0].Replace("\\con\\", "").Split(new char[] { '\\' }, 2, StringSplitOptions.RemoveEmptyEntries);
-                            s3[0] = s2_[0] + ":\\";
-                            if (s2_.Length > 1)
-                                s3[0] += s2_[1];
+                            var driveAndPath = hostAndBackupPath[0].Replace("\\con\\", "").Split(new char[] { '\\' }, 2, StringSplitOptions.RemoveEmptyEntries);
+                            hostAndBackupPath[0] = driveAndPath[0] + ":\\";
+                            if (driveAndPath.Length > 1)
+                                hostAndBackupPath[0] += driveAndPath[1];
                         }
-                        fileSystem2.Mount(UnixPath.FromLocal(s3[1]), fileSystemM.GetSubdirFilesystem(new UnixPath(UnixPath.FromLocal(s3[0]))));
+                        mountedFileSystem.Mount(UnixPath.FromLocal(hostAndBackupPath[1]), localFileSystem.GetSubdirFilesystem(UnixPath.FromLocal(hostAndBackupPath[0])));
                     }
                 }
 
                 using (var theClient = new BraleRia.DedupClient(endpoint, !silent))
                 {
-                    var result = await theClient.BackupAsync(accessKey, fileSystem2, tag);
+                    await theClient.BackupAsync(accessKey, mountedFileSystem, tag);
                 }
 
                 break;
@@ -460,7 +460,7 @@ internal class Program
         return path;
     }
 
-    internal static void PerformBackgroundUnount(string path)
+    internal static void PerformBackgroundUnmount(string path)
     {
         using (var proc = new Process())
         {
