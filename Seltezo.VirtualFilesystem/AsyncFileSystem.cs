@@ -229,7 +229,7 @@ namespace Seltezo.VirtualFilesystem
                 // EnumerateSymlinksAsync.
                 if (await FileExistsAsync(i, token))
                     if (!await SymlinkExistsAsync(i, token))
-                        yield return await Task.FromResult(i);
+                        yield return i;
             }
         }
 
@@ -241,7 +241,7 @@ namespace Seltezo.VirtualFilesystem
                 // As with files, a symlink to a directory is left out here.
                 if (await DirectoryExistsAsync(i, token))
                     if (!await SymlinkExistsAsync(i, token))
-                        yield return await Task.FromResult(i);
+                        yield return i;
             }
         }
 
@@ -251,7 +251,7 @@ namespace Seltezo.VirtualFilesystem
             {
                 if (token.IsCancellationRequested) yield break;
                 if (await SymlinkExistsAsync(i, token))
-                    yield return await Task.FromResult(i);
+                    yield return i;
             }
         }
 

@@ -43,17 +43,17 @@ namespace Seltezo.VirtualFilesystem
             {
                 //convert to linux path for platforms
                 // it will use lower case drive letters and linux paths for mount
-                var isVirtualMountPoint = path.Split(new[] { ':' }, 2);
+                var driveAndPath = path.Split(new[] { ':' }, 2);
                 // A path with no drive, such as the empty one of a missing special folder, keeps
                 // its parts without a mount, as ToLocal gives "" for the root.
-                if (isVirtualMountPoint.Length == 1)
+                if (driveAndPath.Length == 1)
                 {
                     return new UnixPath(path.Split('\\'));
                 }
                 var fileParts = new List<string>();
                 fileParts.Add("mnt");
-                fileParts.Add(isVirtualMountPoint[0].ToLower());
-                foreach (var part in isVirtualMountPoint[1].Split('\\'))
+                fileParts.Add(driveAndPath[0].ToLower());
+                foreach (var part in driveAndPath[1].Split('\\'))
                 {
                     // Empty parts from the leading backslash are dropped by the
                     // UnixPath(IEnumerable) constructor.
@@ -138,22 +138,22 @@ namespace Seltezo.VirtualFilesystem
             var parts = new List<string>();
             var p1 = path1._parts;
             var p2 = path2._parts;
-            StringBuilder cb = new StringBuilder();
+            StringBuilder joined = new StringBuilder();
             for(int i = 0; i < path1._parts.Length-1; i++)
             {
                 parts.Add(p1[i]);
             }
             if(path1._parts.Length-1 >= 0)
             {
-                cb.Append(p1[path1._parts.Length - 1]);
+                joined.Append(p1[path1._parts.Length - 1]);
             }
             if(p2.Length > 0)
             {
-                cb.Append(p2[0]);
+                joined.Append(p2[0]);
             }
-            if(cb.Length > 0)
+            if(joined.Length > 0)
             {
-                parts.Add(cb.ToString());
+                parts.Add(joined.ToString());
             }
             for(int i = 1; i < path2._parts.Length; i++)
             {
