@@ -229,7 +229,6 @@ namespace BraleRia
             IProgress<double> progress = null;
             if (ShowProgress && file.CanSeek)
             {
-                ProgressBarOptions options = new ProgressBarOptions() { ProgressCharacter = '─', ProgressBarOnBottom = true };
                 bar = new ProgressBar(10000, "Backing up file " + name);
                 progress = bar.AsProgress<double>();
             }
@@ -313,7 +312,6 @@ namespace BraleRia
                     IProgress<double> progress = null;
                     if (ShowProgress && file.CanSeek)
                     {
-                        ProgressBarOptions options = new ProgressBarOptions() { ProgressCharacter = '─', ProgressBarOnBottom = true };
                         bar = new ProgressBar(10000, "Restoring file " + destPath.Path);
                         progress = bar.AsProgress<double>();
                     }
