@@ -95,19 +95,19 @@ public class Backup
                             }
                             else
                             {
-                                var relative = Special.Root;
+                                var absolute = Special.Root;
                                 foreach (var segment in ent.PointsTo.Split('/'))
                                 {
                                     if (segment == "..")
                                     {
-                                        relative = relative.Parent;
+                                        absolute = absolute.Parent;
                                     }
                                     else if (segment != ".")
                                     {
-                                        relative /= segment;
+                                        absolute /= segment;
                                     }
                                 }
-                                return GetEntryFromPath(relative, linksFollowed);
+                                return GetEntryFromPath(absolute, linksFollowed);
                             }
                         }
                 }
