@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// The backup server's jobs (S1 to S6), through the running server.
+/// The backup server's jobs, through the running server.
 /// </summary>
 [Collection("BackupServer")]
 public class BackupServerTests(BackupServerFixture server)
@@ -44,7 +44,7 @@ public class BackupServerTests(BackupServerFixture server)
     }
 
     [Fact]
-    public async Task S1_LoginGivesKeysForTheAccountOnlyAndLogoutRevokesThem()
+    public async Task LoginGivesKeysForTheAccountOnlyAndLogoutRevokesThem()
     {
         using var client = new DedupClient(BackupServerFixture.Endpoint, false);
         Assert.False((await client.LoginAsync(BackupServerFixture.User, "wrong-password", "tests")).Success);
@@ -75,7 +75,7 @@ public class BackupServerTests(BackupServerFixture server)
     }
 
     [Fact]
-    public async Task S2_BlockStoreKeepsEachBlockOnceUnderItsHash()
+    public async Task BlockStoreKeepsEachBlockOnceUnderItsHash()
     {
         var key = await LoginAsync();
         var block = Encoding.UTF8.GetBytes("a block of its own " + System.Guid.NewGuid());
@@ -97,7 +97,7 @@ public class BackupServerTests(BackupServerFixture server)
     }
 
     [Fact]
-    public async Task S3_BackupsAreSavedListedAndFetchedWithOrWithoutHashes()
+    public async Task BackupsAreSavedListedAndFetchedWithOrWithoutHashes()
     {
         var key = await LoginAsync();
         var id = await BackupSourceAsync(key);
@@ -129,7 +129,7 @@ public class BackupServerTests(BackupServerFixture server)
     }
 
     [Fact]
-    public async Task S4_DownloadGivesAFileWholeOrFromAnOffset()
+    public async Task DownloadGivesAFileWholeOrFromAnOffset()
     {
         var key = await LoginAsync();
         var id = await BackupSourceAsync(key);
@@ -148,7 +148,7 @@ public class BackupServerTests(BackupServerFixture server)
     }
 
     [Fact]
-    public async Task S5_DataFolderListsBackupsAndServesRangedReads()
+    public async Task DataFolderListsBackupsAndServesRangedReads()
     {
         var key = await LoginAsync();
         var id = await BackupSourceAsync(key);
@@ -182,7 +182,7 @@ public class BackupServerTests(BackupServerFixture server)
     }
 
     [Fact]
-    public async Task S6_StaticWebRootAnswersUnknownPathsWithTheRootPage()
+    public async Task StaticWebRootAnswersUnknownPathsWithTheRootPage()
     {
         var root = Path.Combine(server.WorkDir, "data", "wwwroot");
         File.WriteAllText(Path.Combine(root, "index.html"), "<p>root page</p>");

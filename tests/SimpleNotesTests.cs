@@ -73,7 +73,7 @@ public class SimpleNotesTests : IClassFixture<SimpleNotesFixture>
     static async Task<JObject> Json(Task<HttpResponseMessage> response) => JObject.Parse(await (await response).Content.ReadAsStringAsync());
 
     [Fact]
-    public async Task N1_BasicAuthAddUserAndChangePassword()
+    public async Task BasicAuthAddUserAndChangePassword()
     {
         var anonymous = await new HttpClient().GetAsync("http://localhost:19428/");
         Assert.Equal(HttpStatusCode.Unauthorized, anonymous.StatusCode);
@@ -112,7 +112,7 @@ public class SimpleNotesTests : IClassFixture<SimpleNotesFixture>
     }
 
     [Fact]
-    public async Task N2_NotesPagesListCreateEditAndDeleteOwnNotes()
+    public async Task NotesPagesListCreateEditAndDeleteOwnNotes()
     {
         var name = await NewUserAsync();
         var user = Client(name, Password);
@@ -146,7 +146,7 @@ public class SimpleNotesTests : IClassFixture<SimpleNotesFixture>
     }
 
     [Fact]
-    public async Task N3_NoteApiGetsPostsAndDeletes()
+    public async Task NoteApiGetsPostsAndDeletes()
     {
         var user = Client(await NewUserAsync(), Password);
         var created = await Json(user.PostAsync("/api/note", new StringContent("{\"title\":\"One\",\"body\":\"1\"}")));

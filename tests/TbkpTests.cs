@@ -15,7 +15,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// tbkp's jobs (T1 to T8), through the built tbkp against the running backup server.
+/// tbkp's jobs, through the built tbkp against the running backup server.
 /// </summary>
 [Collection("BackupServer")]
 public class TbkpTests(BackupServerFixture server)
@@ -46,7 +46,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public void T1_HelpListsTheVerbsAndEachVerbsUsage()
+    public void HelpListsTheVerbsAndEachVerbsUsage()
     {
         var help = server.Tbkp(server.Home, "--help");
         foreach (var verb in new[] { "login", "logout", "mount", "unmount", "backup", "backupex", "restore", "list" }) Assert.Contains("\t" + verb + "\t", help);
@@ -55,7 +55,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public void T2_LoginSavesTheKeyPrintsItOrRefuses()
+    public void LoginSavesTheKeyPrintsItOrRefuses()
     {
         var home = server.NewHome();
         var login = new[] { "login", "-e", BackupServerFixture.Endpoint, "-u", BackupServerFixture.User, "-d", "t2" };
@@ -73,7 +73,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public async Task T3_LogoutRevokesTheKeyAndRemovesTheLoginFile()
+    public async Task LogoutRevokesTheKeyAndRemovesTheLoginFile()
     {
         var home = server.NewHome();
         server.Tbkp(home, "login", "-e", BackupServerFixture.Endpoint, "-u", BackupServerFixture.User, "-p", BackupServerFixture.Password, "-d", "t3");
@@ -86,7 +86,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public void T4_BackupWithProgressSavesTheFolderUnderItsTag()
+    public void BackupWithProgressSavesTheFolderUnderItsTag()
     {
         var id = server.Backup("backup", server.Source, "-t", "t4-tag");
         Assert.EndsWith("] testdevice - t4-tag", Lines(server.Tbkp(server.Home, "list")).Last().Split(" (")[0]);
@@ -94,7 +94,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public void T5_BackupexHoldsTheRootAndEachMountedFolder()
+    public void BackupexHoldsTheRootAndEachMountedFolder()
     {
         var root = Programs.NewFolder();
         File.WriteAllText(Path.Combine(root, "in-root.txt"), "root");
@@ -109,7 +109,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public void T6_ListShowsBackupsAndTheEntriesAtAPath()
+    public void ListShowsBackupsAndTheEntriesAtAPath()
     {
         var id = server.Backup("backup", server.Source, "-t", "t6", "-s", "true");
         Assert.Matches($@"^\[{id}\] testdevice - t6 \(.+\)$", Lines(server.Tbkp(server.Home, "list")).Last());
@@ -118,7 +118,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public async Task T7_RestoreGivesTheTreeOneFileAndResumesAPartialFile()
+    public async Task RestoreGivesTheTreeOneFileAndResumesAPartialFile()
     {
         var id = server.Backup("backup", server.Source, "-t", "t7", "-s", "true").ToString();
         var whole = Path.Combine(Programs.NewFolder(), "whole");
@@ -146,7 +146,7 @@ public class TbkpTests(BackupServerFixture server)
     }
 
     [Fact]
-    public void T8_MountShowsTheBackupsThroughHttpdirfsAndUnmountEndsIt()
+    public void MountShowsTheBackupsThroughHttpdirfsAndUnmountEndsIt()
     {
         var id = server.Backup("backup", server.Source, "-t", "t8", "-s", "true").ToString();
         var mountPoint = Path.Combine(Programs.NewFolder(), "mnt");

@@ -13,7 +13,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// Seltezo.VirtualFilesystem on the local disk (L1) and watching a folder there (L2).
+/// Seltezo.VirtualFilesystem on the local disk and watching a folder there.
 /// </summary>
 public class VirtualFilesystemTests
 {
@@ -24,7 +24,7 @@ public class VirtualFilesystemTests
     }
 
     [Fact]
-    public async Task L1_PointersTextBytesAndCopyAndMoveBetweenFilesystems()
+    public async Task PointersTextBytesAndCopyAndMoveBetweenFilesystems()
     {
         var local = new LocalFileSystem();
         var temp = UnixPath.FromLocal(Programs.NewFolder());
@@ -87,7 +87,7 @@ public class VirtualFilesystemTests
     }
 
     [Fact]
-    public void L2_WatchingALocalFolderRaisesEventsWithVirtualPaths()
+    public void WatchingALocalFolderRaisesEventsWithVirtualPaths()
     {
         var local = new LocalFileSystem();
         var temp = UnixPath.FromLocal(Programs.NewFolder());
