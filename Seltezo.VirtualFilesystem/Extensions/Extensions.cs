@@ -204,14 +204,14 @@ namespace Seltezo.VirtualFilesystem.Extensions
         {
             // These defaults are used only if reading the source times throws, and in that case
             // the catch returns false before they are applied.
-            var lac = DateTime.Now;
-            var lwt = DateTime.Now;
+            var laccess = DateTime.Now;
+            var writeTime = DateTime.Now;
             try
             {
                 // The source times are read before any child is moved, because moving children out
                 // of the source can change its last access and write times.
-                lac = await srcfs.GetLastAccessTimeAsync(source, token);
-                lwt = await srcfs.GetLastWriteTimeAsync(source, token);
+                laccess = await srcfs.GetLastAccessTimeAsync(source, token);
+                writeTime = await srcfs.GetLastWriteTimeAsync(source, token);
 
                 // An existing destination directory is merged into rather than replaced. Entries
                 // already there with other names are kept.
@@ -253,8 +253,8 @@ namespace Seltezo.VirtualFilesystem.Extensions
             // The destination gets a fresh creation time, but its write and access times come from
             // the source as captured before the move.
             await destfs.SetCreationTimeAsync(destination, DateTime.Now, token);
-            await destfs.SetLastWriteTimeAsync(destination, lwt, token);
-            await destfs.SetLastAccessTimeAsync(destination, lac, token);
+            await destfs.SetLastWriteTimeAsync(destination, writeTime, token);
+            await destfs.SetLastAccessTimeAsync(destination, laccess, token);
             
             // The source directory is deleted only after every child has been moved, so by then it
             // should be empty.
